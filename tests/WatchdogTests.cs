@@ -31,10 +31,12 @@ namespace CyneRex.ProcessTracker.Tests {
 		/// Ends every process that a test started, the watchdogs first so that they restart nothing.
 		/// </summary>
 		public void Dispose() {
-			foreach (var process in Find(WATCHDOG).Concat(Find(_trackedApp)).Concat(Find("Example.exe"))) {
-				try {
-					Process.GetProcessById(process.Id).Kill();
-				} catch { }
+			foreach (var name in new[] { WATCHDOG, _trackedApp, "Example.exe" }) {
+				foreach (var process in Find(name)) {
+					try {
+						Process.GetProcessById(process.Id).Kill();
+					} catch { }
+				}
 			}
 			File.Delete(_flag);
 		}
