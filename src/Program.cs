@@ -44,7 +44,7 @@ namespace CyneRex.ProcessTracker {
 				var arg_flagPath = args.FirstOrDefault(x => x.StartsWith(FLAG_PATH_PREFIX));
 				var arg_flagValue = args.FirstOrDefault(x => x.StartsWith(FLAG_VALUE_PREFIX));
 				var arg_processName = args.FirstOrDefault(x => x.StartsWith(PROCESS_NAME_PREFIX));
-				var arg_maxProcessCount = args.FirstOrDefault(x => x.StartsWith(MAX_PROCESS_COUNT));
+				var arg_maxProcessCount = args.FirstOrDefault(x => x.StartsWith(MAX_PROCESS_COUNT_PREFIX));
 				var arg_processId = args.FirstOrDefault(x => x.StartsWith(PROCESS_ID_PREFIX));
 				var arg_minRequiredSize = args.FirstOrDefault(x => x.StartsWith(MIN_REQUIRED_SIZE_PREFIX));
 				// Every argument is required; a missing one logs and exits without tracking.
@@ -65,7 +65,7 @@ namespace CyneRex.ProcessTracker {
 				_processName = arg_processName.Substring(PROCESS_NAME_PREFIX.Length);
 
 				if (!int.TryParse(
-					arg_maxProcessCount.Substring(MAX_PROCESS_COUNT.Length),
+					arg_maxProcessCount.Substring(MAX_PROCESS_COUNT_PREFIX.Length),
 					out _maxProcessCount)) {
 					_logger.Debug("ProcessTracker: cannot parse MaxProcessCount: " + arg_maxProcessCount);
 					return;
@@ -110,8 +110,8 @@ namespace CyneRex.ProcessTracker {
 				Exit();
 			} 
 			
-			var expectedFlagValue = File.ReadAllText(_flagPath);
-			if (expectedFlagValue != _flagValue) {
+			var actualFlagValue = File.ReadAllText(_flagPath);
+			if (actualFlagValue != _flagValue) {
 				Exit();
 			} 
 			
@@ -136,7 +136,7 @@ namespace CyneRex.ProcessTracker {
 			// value for later checks.
 			AttemptMakerHelper.AttemptAction(
 				action: () => {
-					File.WriteAllText(_flagPath, expectedFlagValue);
+					File.WriteAllText(_flagPath, actualFlagValue);
 				},
 				afterFailure: () => Thread.Sleep(100),
 				maxAttemptCount: 3

@@ -18,7 +18,7 @@ namespace CyneRex.ProcessTracker {
 		internal const string FLAG_PATH_PREFIX = "--flagPath=";
 		internal const string FLAG_VALUE_PREFIX = "--flagValue=";
 		internal const string PROCESS_NAME_PREFIX = "--processName=";
-		internal const string MAX_PROCESS_COUNT = "--onlySingleProcess=";
+		internal const string MAX_PROCESS_COUNT_PREFIX = "--onlySingleProcess=";
 		internal const string PROCESS_ID_PREFIX = "--processId=";
 		internal const string MIN_REQUIRED_SIZE_PREFIX = "--minRequiredSize=";
 
@@ -81,7 +81,7 @@ namespace CyneRex.ProcessTracker {
 						$"{FLAG_PATH_PREFIX}\"{flagFilePath}\" " +
 						$"{FLAG_VALUE_PREFIX}\"{flagValue}\" " +
 						$"{PROCESS_NAME_PREFIX}\"{currentProcess.ProcessName}\" " + 
-						$"{MAX_PROCESS_COUNT}\"{maxProcessCount}\" " +
+						$"{MAX_PROCESS_COUNT_PREFIX}\"{maxProcessCount}\" " +
 						$"{PROCESS_ID_PREFIX}\"{currentProcess.Id}\" " +
 						$"{MIN_REQUIRED_SIZE_PREFIX}\"{minRequiredWorkingSet ?? currentProcess.WorkingSet64 / 5}\" " // 20% of current WorkingSet in Bytes
 				};
