@@ -173,9 +173,9 @@ namespace CyneRex.ProcessTracker {
 			try {
 				var processes = Process.GetProcessesByName(_processName);
 				// An empty list skips the checks and goes straight to the restart path.
-				if (processes.Length is > 0 and var len) {
+				if (processes.Length > 0) {
 					var processWithSearchedIdExists = processes.Any(x => x.Id == _processId);
-					var isNotExceedOptimalProcessCount = len <= _maxProcessCount;
+					var isNotExceedOptimalProcessCount = processes.Length <= _maxProcessCount;
 					// ProcessIsFine runs last so its polling delay is spent only when the process
 					// exists and the count is within the limit.
 					if (processWithSearchedIdExists && isNotExceedOptimalProcessCount && ProcessIsFine()) {
