@@ -175,10 +175,10 @@ namespace CyneRex.ProcessTracker {
 				// An empty list skips the checks and goes straight to the restart path.
 				if (processes.Length > 0) {
 					var processWithSearchedIdExists = processes.Any(x => x.Id == _processId);
-					var isNotExceedOptimalProcessCount = processes.Length <= _maxProcessCount;
+					var processCountIsWithinLimit = processes.Length <= _maxProcessCount;
 					// ProcessIsFine runs last so its polling delay is spent only when the process
 					// exists and the count is within the limit.
-					if (processWithSearchedIdExists && isNotExceedOptimalProcessCount && ProcessIsFine()) {
+					if (processWithSearchedIdExists && processCountIsWithinLimit && ProcessIsFine()) {
 						return;
 					}
 				}
