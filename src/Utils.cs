@@ -87,7 +87,7 @@ namespace CyneRex.ProcessTracker {
 				};
 				Process.Start(processStartInfo);
 			} catch (Exception e) {
-				_log.Debug(e, "in ProcessTracker.Utils.StartTrackerIfNeeded");
+				_log.Debug(e, "in ProcessTracker.Utils.StartTracking");
 			}
 		}
 
@@ -114,7 +114,7 @@ namespace CyneRex.ProcessTracker {
 					);
 				}
 			} catch (Exception e) {
-				_log.Debug(e, "in ProcessTracker.Utils.NormalExit");
+				_log.Debug(e, "in ProcessTracker.Utils.StopTracking");
 			}
 		}
 	}
